@@ -185,11 +185,14 @@ namespace Cytera.ApplicationHost.Application
 		private void ResolveConfigFiles()
 		{
 			int i;
-			// A flag given as the last argument reads past the end of the array and throws
-			// IndexOutOfRangeException, which reaches the fatal error dialog.
 			for (i = 0; i < _Args.Length; i++)
 			{
 				string arg = _Args[i];
+				if ((arg.Equals(ApplicationParam) || arg.Equals(ConfigParam)) && i + 1 == _Args.Length)
+				{
+					throw new ApplicationAbortException(arg + " needs a file path");
+				}
+
 				if (arg.Equals(ApplicationParam))
 				{
 					_AppDescriptorXmlPath = _Args[++i];
