@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using Cytera.Mesa.Io;
 using Xunit;
 
 namespace Cytera.ApplicationHost.Tests
@@ -133,6 +134,25 @@ namespace Cytera.ApplicationHost.Tests
 			Run();
 
 			Assert.Equal("Mine", _Title);
+		}
+
+		[Fact]
+		public void TitleFallsBackToName()
+		{
+			File.WriteAllText(Path.Combine(_Folder, "Application.xml"), "<Application Configurator=\"Cytera.Verde.ConfigurationStore.ApplicationConfigurator\"/>");
+
+			Run();
+
+			Assert.Equal("Tested", _Title);
+		}
+
+		[Fact]
+		public void UrlWithoutFactoryOrResourceFails()
+		{
+			UrlStreamFactory factory = new UrlStreamFactory(new IProtocolStreamFactory[] { new ResourceStreamFactory() });
+
+			Assert.Contains("ftp://x", Assert.Throws<IOException>(delegate { factory.OpenStream("ftp://x"); }).Message);
+			Assert.Throws<FileNotFoundException>(delegate { factory.OpenStream("resource://ApplicationHost/None.ico"); });
 		}
 
 		[Fact]
