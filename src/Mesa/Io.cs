@@ -28,9 +28,10 @@ namespace Cytera.Mesa.Io
 		public Stream OpenStream(string url)
 		{
 			int i = url.IndexOf(Separator);
+			string protocol = i < 0 ? null : url.Substring(0, i);
 			foreach (IProtocolStreamFactory factory in _Factories)
 			{
-				if (i >= 0 && factory.Protocol == url.Substring(0, i))
+				if (factory.Protocol == protocol)
 				{
 					return factory.OpenStream(url.Substring(i + Separator.Length));
 				}
