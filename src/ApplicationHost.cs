@@ -125,9 +125,8 @@ namespace Cytera.ApplicationHost.Application
 
 		/// <summary>
 		/// One copy per user and application folder: the name joins the user name with the
-		/// descriptor's DirectoryName. Creating the mutex with initial ownership leaves
-		/// mutexCreated true only when this process made it; finding an existing one aborts the
-		/// start.
+		/// descriptor's DirectoryName. mutexCreated is true only when this process made the
+		/// mutex; finding an existing one aborts the start.
 		/// </summary>
 		private void InitMutex()
 		{
@@ -147,7 +146,7 @@ namespace Cytera.ApplicationHost.Application
 
 			if (notExist)
 			{
-				_Mutex = new Mutex(true, name, out mutexCreated);
+				_Mutex = new Mutex(false, name, out mutexCreated);
 			}
 
 			// Fail if the mutex isn't created
@@ -162,8 +161,8 @@ namespace Cytera.ApplicationHost.Application
 		private void AcquireMutex()
 		{
 			InitMutex();
-			// The mutex is already owned from creation, so this wait returns at once and adds a
-			// second level of ownership.
+			// The mutex is created unowned, so this wait takes the one level of ownership that
+			// ReleaseMutex gives back.
 			_Mutex.WaitOne();
 		}
 
@@ -180,6 +179,7 @@ namespace Cytera.ApplicationHost.Application
 			{
 				Console.WriteLine(ex);
 			}
+			_Mutex.Close();
 		}
 
 		private void ResolveConfigFiles()

@@ -111,6 +111,9 @@ namespace Cytera.ApplicationHost.Tests
 			Assert.Contains("Application Descriptor File: " + Path.Combine(_Folder, "ApplicationDescriptor.xml"), log);
 			Assert.Contains("Application Configuration File: " + Path.Combine(_Folder, "Application.xml"), log);
 			Assert.Contains("Application Tested shutting down at ", log);
+			// A second start in this process, a second later so that its log is a new file.
+			Thread.Sleep(1000);
+			Assert.DoesNotContain("already running", Run());
 		}
 
 		[Fact]
