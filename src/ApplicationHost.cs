@@ -184,8 +184,7 @@ namespace Cytera.ApplicationHost.Application
 
 		private void ResolveConfigFiles()
 		{
-			int i;
-			for (i = 0; i < _Args.Length; i++)
+			for (int i = 0; i < _Args.Length; i++)
 			{
 				string arg = _Args[i];
 				if ((arg.Equals(ApplicationParam) || arg.Equals(ConfigParam)) && i + 1 == _Args.Length)
