@@ -225,9 +225,8 @@ namespace Cytera.ApplicationHost.Application
 				throw new ApplicationAbortException(string.Format("{0} not found",_AppDescriptorXmlPath));
 			}
 
-			FileInfo ad = new FileInfo(_AppDescriptorXmlPath);
 			// Kept as a full path so the history line logged later points at the exact file used.
-			_AppDescriptorXmlPath = ad.FullName;
+			_AppDescriptorXmlPath = new FileInfo(_AppDescriptorXmlPath).FullName;
 			// Held back until InitLog, because the logger does not exist yet.
 			_ConfigHistoryMessages.Add(string.Format("Application Descriptor File: {0}", _AppDescriptorXmlPath));
 
@@ -236,8 +235,7 @@ namespace Cytera.ApplicationHost.Application
 				throw new ApplicationAbortException(string.Format("{0} not found", _AppConfigXmlPath));
 			}
 
-			FileInfo ac = new FileInfo(_AppConfigXmlPath);
-			_AppConfigXmlPath = ac.FullName;
+			_AppConfigXmlPath = new FileInfo(_AppConfigXmlPath).FullName;
 			_ConfigHistoryMessages.Add(string.Format("Application Configuration File: {0}", _AppConfigXmlPath));
 		}
 
