@@ -205,9 +205,9 @@ namespace Cytera.ApplicationHost.Application
 			// Without either flag, both files come from the working folder, e.g. "C:\App" becomes
 			// "C:\App\ApplicationDescriptor.xml" and "C:\App\Application.xml".
 			string dir = Environment.CurrentDirectory;
-			if (!dir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+			if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				dir += System.IO.Path.DirectorySeparatorChar;
+				dir += Path.DirectorySeparatorChar;
 			}
 
 			if (_AppDescriptorXmlPath == null)
